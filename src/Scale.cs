@@ -20,6 +20,15 @@ namespace ZenreTix
         /// </summary>
         public SenderScaleData[] senderScale;
 
+        /// <summary>
+        /// Значения Type, индексы в senderScale
+        /// </summary>
+        public enum ScaleTypes
+        {
+            LP16 = 0,
+            CL5000J = 2
+        }
+
         private const uint retry = 3; //Количество попыток при ошибках
         private const uint retrySleep = 1000; //Пауза перед повторным подключением при ошибке
         Stream stream = null; //Открытый поток
@@ -70,6 +79,7 @@ namespace ZenreTix
 
         public Scale()
         {
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             InitParam();
         }
 
@@ -997,6 +1007,12 @@ namespace ZenreTix
 
             public ScaleException(int error, Exception ex)
                 : base("Scale driver error, code:" + error.ToString(), ex)
+            {
+                ErrorNumber = error;
+            }
+
+            public ScaleException(int error)
+                : base("Scale driver error, code:" + error.ToString())
             {
                 ErrorNumber = error;
             }
