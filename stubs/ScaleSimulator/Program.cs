@@ -13,7 +13,7 @@ namespace ScaleSimulator
             int weight = 0;
             if (args.Length < 2 || !int.TryParse(args[1], out port) || (args.Length > 2 && !int.TryParse(args[2], out weight)))
             {
-                Console.Error.WriteLine("usage: ScaleSimulator <cl5000> <port> [weightGrams]");
+                Console.Error.WriteLine("usage: ScaleSimulator <cl5000|cl5000j|lp16> <port> [weightGrams]");
                 return 2;
             }
             ScaleServer server;
@@ -21,6 +21,12 @@ namespace ScaleSimulator
             {
                 case "cl5000":
                     server = new Cl5000Server(port, weight);
+                    break;
+                case "cl5000j":
+                    server = new Cl5000jServer(port, weight);
+                    break;
+                case "lp16":
+                    server = new Lp16Server(port, weight);
                     break;
                 default:
                     Console.Error.WriteLine("unknown model " + args[0]);
