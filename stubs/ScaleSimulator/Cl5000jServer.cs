@@ -33,8 +33,9 @@ namespace ScaleSimulator
                 frame.AddRange(ReadExactly(reader, 3));
                 if (frame[9] != ':')
                     throw new InvalidDataException("CL5000J frame without ':'");
-                string command = Encoding.ASCII.GetString(frame.ToArray(), 0, 2);
-                int length = BinaryPrimitives.ReadUInt16LittleEndian(frame.ToArray().AsSpan(7));
+                byte[] head = frame.ToArray();
+                string command = Encoding.ASCII.GetString(head, 0, 2);
+                int length = BinaryPrimitives.ReadUInt16LittleEndian(head.AsSpan(7));
                 // Both dynamic memory frames declare the length of the whole message, so their
                 // text is read up to its terminating zero.
                 byte[] data;
@@ -47,10 +48,7 @@ namespace ScaleSimulator
                 frame.AddRange(data);
                 byte[] tail = ReadExactly(reader, 3);
                 frame.Add(tail[0]);
-                byte checksum = 0;
-                for (int i = 2; i < frame.Count; i++)
-                    checksum += frame[i];
-                if (tail[0] != ':' || tail[1] != checksum || tail[2] != 0x0D)
+                if (tail[0] != ':' || tail[1] != Checksum(frame) || tail[2] != 0x0D)
                     throw new InvalidDataException("CL5000J bad frame end or checksum");
                 Answer(stream, Execute(command, length, data));
             }
@@ -155,12 +153,20 @@ namespace ScaleSimulator
             var frame = new List<byte> { (byte)first, (byte)second, 0, 0, 0, 0, 0x2C, (byte)data.Length, (byte)(data.Length >> 8), (byte)':' };
             frame.AddRange(data);
             frame.Add((byte)':');
+            frame.Add(Checksum(frame));
+            frame.Add(0x0D);
+            return frame.ToArray();
+        }
+
+        /// <summary>
+        /// The 8-bit sum of the bytes from index 2 through the closing ':'.
+        /// </summary>
+        private static byte Checksum(List<byte> frame)
+        {
             byte checksum = 0;
             for (int i = 2; i < frame.Count; i++)
                 checksum += frame[i];
-            frame.Add(checksum);
-            frame.Add(0x0D);
-            return frame.ToArray();
+            return checksum;
         }
     }
 }

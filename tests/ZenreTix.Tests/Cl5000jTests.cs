@@ -73,23 +73,10 @@ namespace ZenreTix.Tests
         {
             Connect(4);
 
-            scale.UploadGoodsExpanded("<Goods><Record pluDept=\"2\" pluNumber=\"3\" pluType=\"2\" pluName1=\"Говядина\" pluName2=\"охлажденная\"" +
-                " pluItemCode=\"77\" pluPrice=\"12345\" pluGroupCode=\"3\" pluWeightTare=\"15\" pluDateLife=\"9\" pluNumberMsg=\"8\"" +
-                " pluTextMessage=\"Хранить в холоде\"/></Goods>", "");
+            scale.UploadGoodsExpanded("<Goods>" + ExpandedGoods.Record + "</Goods>", "");
 
             Assert.Equal(0, scale.LastErrorCode);
-            var record = server.Record(2, 3);
-            Assert.Equal(2u, record.Type);
-            Assert.Equal("Говядина", record.Name1);
-            Assert.Equal("охлажденная", record.Name2);
-            Assert.Equal(77u, record.ItemCode);
-            Assert.Equal(12345u, record.Price);
-            Assert.Equal(3u, record.GroupCode);
-            Assert.Equal(15u, record.Tare);
-            Assert.Equal(9u, record.ShelfLife);
-            Assert.Equal(8u, record.MessageNumber);
-            Assert.Equal("", record.Message);
-            Assert.Equal("Хранить в холоде", server.Messages[8]);
+            ExpandedGoods.AssertHeld(server);
         }
 
         [Fact]
