@@ -121,7 +121,6 @@ namespace ScaleSimulator
                 Type = Field(numbers, 4),
                 Name1 = Field(texts, 10),
                 Name2 = Field(texts, 30),
-                Name3 = Field(texts, 31),
                 GroupCode = Field(numbers, 9),
                 ItemCode = Field(numbers, 11),
                 Price = Field(numbers, 6),

@@ -133,7 +133,6 @@ namespace ScaleSimulator
                 Type = data[6],
                 Name1 = Text(data, 7, 40),
                 Name2 = Text(data, 47, 40),
-                Name3 = Text(data, 87, 5),
                 GroupCode = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(92)),
                 ItemCode = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(105)),
                 Price = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(113)),

@@ -90,8 +90,7 @@ namespace ScaleSimulator
                 ShelfLife = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(70)),
                 Tare = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(72)),
                 GroupCode = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(76)),
-                MessageNumber = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(78)),
-                Name3 = Text(data, 81, textLength)
+                MessageNumber = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(78))
             };
         }
     }

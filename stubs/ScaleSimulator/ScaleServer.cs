@@ -22,7 +22,6 @@ namespace ScaleSimulator
         public uint Type;
         public string Name1 = "";
         public string Name2 = "";
-        public string Name3 = "";
         public uint GroupCode;
         public uint ItemCode;
         public uint Price;
