@@ -6,20 +6,20 @@ namespace ZenreTix
 {
     partial class ScaleLP16
     {
-        private const int textFieldLength = 28;
+        private const int textFieldLength = 40;
 
         /// <summary>
-        /// Builds the write-PLU frame, 110 bytes, little-endian: command 0x82, UInt32 PLU number,
+        /// Builds the write-PLU frame, 146 bytes, little-endian: command 0x82, UInt32 PLU number,
         /// the item code as 6 bytes of one decimal digit each (most significant first, the lowest
-        /// six digits), names[0] and names[1] as 28-byte fields, UInt32 price, UInt16 shelf life
+        /// six digits), names[0] and names[1] as 40-byte fields, UInt32 price, UInt16 shelf life
         /// in days, UInt32 tare, UInt16 group code, UInt16 message number, one byte logo number
-        /// and logoStr as a third 28-byte field. Each text field is cut to 28 characters in code
+        /// and logoStr as a third 40-byte field. Each text field is cut to 40 characters in code
         /// page 866 and zero-padded.
         /// </summary>
         private byte[] CreatePluDataLP16(UInt32 number, UInt32 price, UInt32 item, UInt32 msgN, UInt32 life, UInt32 tare,
             UInt32 groupCode, string[] names, UInt32 logo, string logoStr)
         {
-            using (var ms = new MemoryStream(110))
+            using (var ms = new MemoryStream(146))
             {
                 BinaryWriter binaryWriter = new BinaryWriter(ms);
                 binaryWriter.Write((byte)0x82); //comand

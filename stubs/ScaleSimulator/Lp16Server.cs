@@ -8,7 +8,7 @@ namespace ScaleSimulator
 {
     public class Lp16Server : ScaleServer
     {
-        private const int textLength = 28;
+        private const int textLength = 40;
         private const int messageLength = 400;
 
         public Lp16Server(int port, int weightGrams) : base(port, weightGrams, 866) { }
@@ -85,12 +85,12 @@ namespace ScaleSimulator
                 Number = BinaryPrimitives.ReadUInt32LittleEndian(data),
                 ItemCode = itemCode,
                 Name1 = Text(data, 10, textLength),
-                Name2 = Text(data, 38, textLength),
-                Price = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(66)),
-                ShelfLife = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(70)),
-                Tare = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(72)),
-                GroupCode = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(76)),
-                MessageNumber = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(78))
+                Name2 = Text(data, 10 + textLength, textLength),
+                Price = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(10 + 2 * textLength)),
+                ShelfLife = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(14 + 2 * textLength)),
+                Tare = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(16 + 2 * textLength)),
+                GroupCode = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(20 + 2 * textLength)),
+                MessageNumber = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(22 + 2 * textLength))
             };
         }
     }

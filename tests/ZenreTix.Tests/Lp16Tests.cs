@@ -42,7 +42,7 @@ namespace ZenreTix.Tests
 
             Assert.Equal(0, scale.LastErrorCode);
             var record = server.Record(1, 2);
-            Assert.Equal(longName.Substring(0, 28), record.Name1);
+            Assert.Equal(longName.Substring(0, 40), record.Name1);
             Assert.Equal(longName.Substring(40), record.Name2);
             Assert.Equal(15025u, record.Price);
             Assert.Equal(123456u, record.ItemCode);
