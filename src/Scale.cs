@@ -635,10 +635,10 @@ namespace ZenreTix
                 try
                 {
                     var snd = (ScaleCL5J)(senderScale[typeScale]);
-                    // Set before the call so the method can return straight from the try. A
-                    // successful return always leaves ResultCode at 0.
+                    // Set after the call, so a failed read keeps -10 for the thrown exception.
+                    var value = snd.GetParam(paramNumber).ToString();
                     ResultCode = 0;
-                    return snd.GetParam(paramNumber).ToString();
+                    return value;
                 }
                 catch (Exception ex)
                 {
@@ -735,7 +735,8 @@ namespace ZenreTix
                 }
                 catch (FileLoadException ex)
                 {
-                    throw new ScaleException(-20, ex);
+                    ResultCode = -20;
+                    throw new ScaleException(ResultCode, ex);
                 }
                 catch (Exception ex) //Если ошибка FileLoadException, то плохой этикет - нет смысла переоткрывать весы
                 {

@@ -15,7 +15,7 @@ namespace ZenreTix
         private const int codepageScale = 1251;                     //Кодировка для работы с весами
         private const byte byteEndSend = 0x0A;                      //последний байт для отправки
         private const string commandDelAllPluOnDepartment = "C04F12,{0}";//Команда для удаления всех пл у в указанном отделе
-        private const int indirectIngredientLength = 400;           //Максимальная длина текста состав
+        private const int indirectIngredientLength = 255;           //Максимальная длина текста состав: длина пишется двумя hex-цифрами
         #endregion
         #region Индекс контрольной суммы
 
@@ -240,9 +240,9 @@ namespace ZenreTix
                 stream.Flush();
 
                 DateTime dt = DateTime.Now;
-                // The reply is read again until it succeeds or 30 seconds have passed since the
-                // command. After that the last error is rethrown and the remaining departments are
-                // not cleared.
+                // The reply is read again until it comes or 30 seconds have passed since the
+                // command. An error reply, or no reply after 30 seconds, is thrown and the
+                // remaining departments are not cleared.
                 while (true)
                 {
                     try
@@ -250,7 +250,7 @@ namespace ZenreTix
                         CheckResult("Clear all plu. Error dept: " + i);
                         break;
                     }
-                    catch
+                    catch (ScaleCL5Exception ex) when (ex.Message.Contains(" no read result. "))
                     {
                         if (DateTime.Now.Subtract(dt).TotalSeconds >= maxTimeClearPluSecond)
                         {
@@ -415,7 +415,7 @@ namespace ZenreTix
 
                 // The length prefix is in characters, written as two hex digits. Code page 1251
                 // maps each character to one byte, so characters and bytes agree. Text is cut to
-                // 400 characters above.
+                // 255 characters above, so the prefix stays two digits.
                 s = string.Format("D={0}.{1}", msgText.Length.ToString("X2"), msgText);
                 AddToWriterStr(bw, s);
 

@@ -124,7 +124,7 @@ namespace ZenreTix
         /// <summary>
         /// Sends the clear-memory frame, then keeps polling for the reply until
         /// maxTimeClearPluSecond (30 s) have passed, because clearing can take longer than a single
-        /// read timeout.
+        /// read timeout. An error reply is thrown at once.
         /// </summary>
         private void ClearPluAndMsgCL5J()
         {
@@ -143,10 +143,11 @@ namespace ZenreTix
                            CheckResult("Clear all PLU");
                            break;
                        }
-                       catch (Exception)
+                       catch (ScaleCL5JException ex) when (ex.Message.Contains(" Bad length. "))
                        {
-                           // Elapsed time is counted from when the command was sent, not from the
-                           // last failed read. Once 30 s have passed, the last CheckResult
+                           // Only a missing reply is read again; an error reply propagates at
+                           // once. Elapsed time is counted from when the command was sent, not
+                           // from the last failed read. Once 30 s have passed, the last CheckResult
                            // exception propagates.
                            double time = DateTime.Now.Subtract(TimerStart).TotalSeconds;
                            if (time >= maxTimeClearPluSecond)
@@ -1054,8 +1055,8 @@ namespace ZenreTix
                 BinaryReader br = new BinaryReader(stream);
                 byte isOkInput = br.ReadByte();
                 // On a 'W' reply, 13 header bytes are skipped and 144 UInt32 entries are read. Any
-                // other reply is drained and the table stays all zero, so writing it back sets
-                // every other key in the set to zero.
+                // other reply is an error: GetErrNumber drains it and it is thrown, so nothing is
+                // written back.
                 if (isOkInput == 'W')
                 {
                     br.ReadBytes(13);
@@ -1065,7 +1066,7 @@ namespace ZenreTix
                     br.ReadBytes(3);
                 }
                 else
-                  br.ReadBytes(resultLen);
+                  throw GetErrNumber("Read speedkey");
 
                 // keyNumber counts from 1. A value of 0 or above 144 throws
                 // IndexOutOfRangeException before anything is written.

@@ -132,15 +132,14 @@ namespace ScaleSimulator
         }
 
         /// <summary>
-        /// D=&lt;hex length&gt;.&lt;text&gt;
+        /// D=&lt;length in two hex digits&gt;.&lt;text&gt;
         /// </summary>
         private string Message(byte[] data)
         {
             string text = encoding.GetString(data);
-            int dot = text.IndexOf('.');
-            if (!text.StartsWith("D=") || dot < 0 || Number(text.Substring(2, dot - 2), NumberStyles.AllowHexSpecifier) != text.Length - dot - 1)
+            if (!text.StartsWith("D=") || text.Length < 5 || text[4] != '.' || Number(text.Substring(2, 2), NumberStyles.AllowHexSpecifier) != text.Length - 5)
                 throw new InvalidDataException("CL5000 bad message");
-            return text.Substring(dot + 1);
+            return text.Substring(5);
         }
 
         private static T Field<T>(Dictionary<uint, T> fields, uint field)

@@ -87,6 +87,13 @@ namespace ZenreTix.Tests
             Assert.Equal(4550u, piece.Price);
             Assert.Equal(0u, piece.MessageNumber);
             Assert.Single(server.Messages);
+
+            // The message length goes in two hex digits, so a longer text is cut to 255.
+            string description = new string('м', 300);
+            scale.UploadGoods("<Goods><Record PLU=\"3\" Code=\"3\" Name=\"Сыр\" Price=\"1\" Description=\"" + description + "\"/></Goods>", "");
+
+            Assert.Equal(0, scale.LastErrorCode);
+            Assert.Equal(description.Substring(0, 255), server.Messages[3]);
         }
 
         [Fact]
