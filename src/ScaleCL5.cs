@@ -652,7 +652,7 @@ namespace ZenreTix
             }
             else if (length == 4)
             {
-                bw.Write((uint)value);
+                bw.Write(value);
             }
             else
             {
@@ -1181,12 +1181,11 @@ namespace ZenreTix
                 return value.ToString();
             }
             // Division is done in decimal, so 1234 / 10^3 is exactly 1.234 before any conversion.
-            decimal result = (decimal)value;
+            decimal result = value;
             result = result / (decimal)Math.Pow(10, decimalPoint);
             // ToString uses the current culture, so the decimal separator may be ',' or '.'
             // depending on the machine.
-            string str = result.ToString();
-            return str;
+            return result.ToString();
         }
 
         /// <summary>
@@ -1199,9 +1198,9 @@ namespace ZenreTix
         {
             if (decimalPoint == 0)
             {
-                return (double)value;
+                return value;
             }
-            decimal result = (decimal)value;
+            decimal result = value;
             result = result / (decimal)Math.Pow(10, decimalPoint);
             return (double)result;
         }

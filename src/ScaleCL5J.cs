@@ -223,7 +223,7 @@ namespace ZenreTix
              bw.Write((byte)':');
 
 
-             bw.Write((UInt32)msgNumber);
+             bw.Write(msgNumber);
              AddStrToWriter(bw, msgText, sizeIndirectMessage, true);
 
 
@@ -247,9 +247,7 @@ namespace ZenreTix
              bw.Write((byte)0x0D);
              bw.Flush();
 
-             byte[] result = ms.ToArray();
-
-             return result;
+             return ms.ToArray();
            
         }
 
@@ -282,7 +280,7 @@ namespace ZenreTix
 
 
             bw.Write((UInt16)pluDept);
-            bw.Write((UInt32)pluNumber);
+            bw.Write(pluNumber);
             bw.Write((byte)pluType);
             AddStrToWriter(bw, pluName1, sizePluName1, true);
             AddStrToWriter(bw, pluName2, sizePluName2, true);
@@ -295,8 +293,8 @@ namespace ZenreTix
             bw.Write((UInt16)0);
             bw.Write((UInt16)pluExtOrigin);
             bw.Write((byte)0);
-            bw.Write((UInt32)pluExtFixedWeight);
-            bw.Write((UInt32)pluItemCode);
+            bw.Write(pluExtFixedWeight);
+            bw.Write(pluItemCode);
             bw.Write((UInt16)pluExtPCS);
             bw.Write((byte)pluSYmbol);
             // A zero fixed price selects a flag of 0 followed by the normal price; any nonzero
@@ -305,23 +303,23 @@ namespace ZenreTix
             if (pluFixedPrice == 0)
             {
                 bw.Write((byte)0);
-                bw.Write((UInt32)pluPrice);
+                bw.Write(pluPrice);
             }
             else
             {
                 bw.Write((byte)1);
-                bw.Write((UInt32)pluFixedPrice);
+                bw.Write(pluFixedPrice);
             }
 
             bw.Write((UInt32)0);
-            bw.Write((UInt32)pluWeightTare);
+            bw.Write(pluWeightTare);
             bw.Write((byte)0);
             bw.Write((UInt16)pluNumberBarcode);
             bw.Write((UInt16)pluExtBar2);
             bw.Write((UInt16)pluDateCreate);
             bw.Write((UInt16)pluDatePack);
             bw.Write((byte)pluTimePack);
-            bw.Write((UInt32)pluDateLife);
+            bw.Write(pluDateLife);
             bw.Write((byte)pluTimeLife);
             bw.Write((UInt16)pluNumberMsg);
             bw.Write((UInt16)0);
@@ -344,8 +342,7 @@ namespace ZenreTix
             bw.Write((byte)0x0D);
             bw.Flush();
 
-            byte[] result = ms.ToArray();
-            return result;
+            return ms.ToArray();
            
 
 
@@ -411,7 +408,7 @@ namespace ZenreTix
 
 
             bw1.Write((UInt16)pluDept);
-            bw1.Write((UInt32)pluNumber);
+            bw1.Write(pluNumber);
             bw1.Write((byte)pluType);
             AddStrToWriter(bw1, pluName1, sizePluName1, true);
             AddStrToWriter(bw1, pluName2, sizePluName2, true);
@@ -424,30 +421,30 @@ namespace ZenreTix
             bw1.Write((UInt16)0);
             bw1.Write((UInt16)pluExtOrigin);
             bw1.Write((byte)0);
-            bw1.Write((UInt32)pluExtFixedWeight);
-            bw1.Write((UInt32)pluItemCode);
+            bw1.Write(pluExtFixedWeight);
+            bw1.Write(pluItemCode);
             bw1.Write((UInt16)pluExtPCS);
             bw1.Write((byte)pluSYmbol);
             if (pluFixedPrice == 0)
             {
                 bw1.Write((byte)0);
-                bw1.Write((UInt32)pluPrice);
+                bw1.Write(pluPrice);
             }
             else
             {
                 bw1.Write((byte)1);
-                bw1.Write((UInt32)pluFixedPrice);
+                bw1.Write(pluFixedPrice);
             }
 
             bw1.Write((UInt32)0);
-            bw1.Write((UInt32)pluWeightTare);
+            bw1.Write(pluWeightTare);
             bw1.Write((byte)0);
             bw1.Write((UInt16)pluNumberBarcode);
             bw1.Write((UInt16)pluExtBar2);
             bw1.Write((UInt16)pluDateCreate);
             bw1.Write((UInt16)pluDatePack);
             bw1.Write((byte)pluTimePack);
-            bw1.Write((UInt32)pluDateLife);
+            bw1.Write(pluDateLife);
             bw1.Write((byte)pluTimeLife);
             bw1.Write((UInt16)pluNumberMsg);
             bw1.Write((UInt16)0);
@@ -493,7 +490,7 @@ namespace ZenreTix
                 // The second frame addresses the PLU by the combined key dept * 1000000 + number.
                 // Example: dept 2, PLU 15 gives 2000015. The product is UInt32 arithmetic, so dept
                 // values of 4295 and above wrap around.
-                bw2.Write((UInt32)((UInt32)pluDept*1000000 +pluNumber));
+                bw2.Write(pluDept*1000000 +pluNumber);
                 AddStrToWriter(bw2, msgPart2, msgPart2.Length + 1, true);
 
                 bw2.Write((byte)':');
@@ -545,7 +542,7 @@ namespace ZenreTix
                 bw.Write((byte)':');
 
 
-                bw.Write((UInt32)(DeptPLUNumber));
+                bw.Write(DeptPLUNumber);
         
 
                 bw.Write((byte)':');
@@ -652,7 +649,7 @@ namespace ZenreTix
                 bw.Write((byte)':');
 
 
-                bw.Write((UInt32)indexPlu);
+                bw.Write(indexPlu);
 
 
                 bw.Write((byte)':');
@@ -713,9 +710,8 @@ namespace ZenreTix
             pluExtPCS = br.ReadUInt16();
             pluSYmbol = br.ReadByte();           
 
-            int uintDefault = 0;
-            pluFixedPrice = (uint)uintDefault;
-            pluPrice = (uint)uintDefault;
+            pluFixedPrice = 0;
+            pluPrice = 0;
             byte b = br.ReadByte();
             if (b == 0)
             {
@@ -880,7 +876,7 @@ namespace ZenreTix
                     r = stream.ReadByte();
 
                 }
-                catch (Exception e)
+                catch (Exception)
                 { }
                 if (r == -1)
                     throw CreateException("CL5000J","Error " + message + " on scale. Bad length. " + i.ToString());
@@ -969,7 +965,7 @@ namespace ZenreTix
                 // Field order on the wire is name1 (26), then the third name (20), then the second
                 // (80). This is not the parameter order. 4 + 26 + 20 + 80 = sizeShopStructureLen
                 // (130).
-                bw.Write((UInt32)shopNumber);
+                bw.Write(shopNumber);
 
                 AddStrToWriter(bw, name1, sizeShopName1, true);
                 AddStrToWriter(bw, name3telnumber, sizeShopName3, true);
@@ -1093,7 +1089,7 @@ namespace ZenreTix
                     int i = 0;
                     for (i = 0; i < keySize; i++)
                     {
-                        bw.Write((UInt32)arr[i]);
+                        bw.Write(arr[i]);
                     }
                  
                     bw.Write((byte)':');
@@ -1130,7 +1126,7 @@ namespace ZenreTix
         public void SendSettingsLabelBarcode(UInt32 GlobalLabel, UInt32 GlobalBarcode, bool CLGlobalLabelHasPriority, UInt32 CLLabelLengthInMM, UInt32 CLTotalLabel, bool CLLabelInvert)
         {
             SetParam(paramNumberGlobalLabelHasPriority,(uint)(CLGlobalLabelHasPriority ? 1 : 0));
-            SetParam(paramNumberLabelLength, (uint)(CLLabelLengthInMM * 8));
+            SetParam(paramNumberLabelLength, CLLabelLengthInMM * 8);
             SetParam(paramNumberGlobalLabel, GlobalLabel);
             SetParam(paramNumberTotalLabel, CLTotalLabel);
             SetParam(paramNumberGlobalBarcodeNumber, GlobalBarcode);
@@ -1144,7 +1140,7 @@ namespace ZenreTix
 
         public void SetParam(UInt32 paramNumber, string Value)
         {
-            SetParam(paramNumber, 0, Value, (UInt32)sizeParamStr);
+            SetParam(paramNumber, 0, Value, sizeParamStr);
         }
 
         /// <summary>
@@ -1176,10 +1172,10 @@ namespace ZenreTix
                 bw.Write((byte)':');
 
 
-                bw.Write((UInt32)paramNumber);
+                bw.Write(paramNumber);
 
                 if (strValue == null)
-                    bw.Write((UInt32)Value);
+                    bw.Write(Value);
                 else
                     AddStrToWriter(bw, strValue, (int)len, true);
 
@@ -1228,7 +1224,7 @@ namespace ZenreTix
                 bw.Write((byte)':');
 
 
-                bw.Write((UInt32)paramNumber);
+                bw.Write(paramNumber);
 
 
                 bw.Write((byte)':');
@@ -1261,7 +1257,7 @@ namespace ZenreTix
 
 
             br.ReadBytes(6);
-            UInt16 lenData = (UInt16)br.ReadUInt16();
+            UInt16 lenData = br.ReadUInt16();
             // A data length of exactly 8 means a UInt32 value; any other length is read as a
             // zero-terminated 1251 string. If the string has no zero, null is returned.
             bool isStrData = lenData != 8;
@@ -1391,8 +1387,7 @@ namespace ZenreTix
 
             dvalue /= (decimal)Math.Pow(10, decimalPoint);
 
-            string tmp = dvalue.ToString();
-            return tmp;
+            return dvalue.ToString();
         }
 
        
@@ -1402,8 +1397,7 @@ namespace ZenreTix
 
             dvalue /= (decimal)Math.Pow(10, decimalPoint);
 
-            double tmp = (double)dvalue;
-            return tmp;
+            return (double)dvalue;
         }
 
         public void ReadCurrentStatus(out double statusWeight, out String statusPrice, out double statusWeightTare, out bool statusStable, out UInt32 statusDept, out UInt32 statusPlu)
@@ -1445,7 +1439,7 @@ namespace ZenreTix
                 bw.Write((byte)':');
 
 
-                bw.Write((UInt32)barcodeNumber);
+                bw.Write(barcodeNumber);
                 bw.Write((byte)barcodeType);
 
                 AddStrToWriter(bw, Value, sizeBarocde, true);
@@ -1500,7 +1494,7 @@ namespace ZenreTix
                 bw.Write((byte)':');
 
 
-                bw.Write((UInt32)saleMessageNumber);
+                bw.Write(saleMessageNumber);
 
                 AddStrToWriter(bw, Value, sizeSaleMessage, true);
 
@@ -1555,7 +1549,7 @@ namespace ZenreTix
                 bw.Write((byte)':');
 
 
-                bw.Write((UInt32)scrollMessageNumber);
+                bw.Write(scrollMessageNumber);
 
                 bw.Write((byte)0);//blink time
                
@@ -1618,7 +1612,7 @@ namespace ZenreTix
                 bw.Write((byte)':');
 
 
-                bw.Write((UInt32)originNumber);
+                bw.Write(originNumber);
                 AddStrToWriter(bw, Value, sizeOriginText, true);
 
                 bw.Write((byte)':');
@@ -1760,7 +1754,7 @@ namespace ZenreTix
                 bw.Write((byte)':');
 
 
-                bw.Write((UInt32)pcsNumber);
+                bw.Write(pcsNumber);
 
                 AddStrToWriter(bw, Value, sizePCSText, true);
 
@@ -1812,7 +1806,7 @@ namespace ZenreTix
 
 
                 bw.Write((UInt16)deptNumber);
-                bw.Write((UInt32)pluNumber);
+                bw.Write(pluNumber);
 
                 bw.Write((byte)':');
                 bw.Flush();

@@ -355,7 +355,7 @@ namespace ZenreTix
                 binaryWriter.Write((byte)0x8B); //comand
                 // The PLU number is 4 bytes, then the key number is one byte, so keys above 255
                 // wrap. SpeedkeyNumber and SpeedkeyType are not used.
-                binaryWriter.Write((UInt32)pluNumber);
+                binaryWriter.Write(pluNumber);
                 binaryWriter.Write((byte)keyNumber);
 
                 binaryWriter.Flush();
