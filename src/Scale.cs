@@ -229,7 +229,7 @@ namespace ZenreTix
                 Close();
                 // One-second pause before reconnecting, so the device has time to drop the old
                 // connection.
-                Thread.Sleep(1000);
+                Thread.Sleep((int)retrySleep);
                 this.Open();
             }
             catch { }

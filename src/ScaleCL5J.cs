@@ -600,7 +600,7 @@ namespace ZenreTix
             // The text length is the declared length minus the 4-byte key and the 450 bytes that
             // belong to part 1. Example: 4 + 450 + 101 leaves 101.
             len = len - 4;
-            len = len - 450;
+            len = len - sizeDirectMessageDynamicPart1;
            
             string textMessage= Encoding.GetEncoding(1251).GetString(br.ReadBytes((int)len));
             
@@ -1029,7 +1029,7 @@ namespace ZenreTix
 
                     byte[] bs = ms.ToArray();
                     byte checkSum = 0;
-                    for (int i = 2; i < bs.Length; i++)
+                    for (int i = startAccChecksum; i < bs.Length; i++)
                     {
                         checkSum += bs[i];
                     }
@@ -1097,7 +1097,7 @@ namespace ZenreTix
 
                     byte[] bs = ms.ToArray();
                     byte checkSum = 0;
-                    for ( i = 2; i < bs.Length; i++)
+                    for (i = startAccChecksum; i < bs.Length; i++)
                     {
                         checkSum += bs[i];
                     }
@@ -1185,7 +1185,7 @@ namespace ZenreTix
 
                 byte[] bs = ms.ToArray();
                 byte checkSum = 0;
-                for (int i = 2; i < bs.Length; i++)
+                for (int i = startAccChecksum; i < bs.Length; i++)
                 {
                     checkSum += bs[i];
                 }
@@ -1233,7 +1233,7 @@ namespace ZenreTix
 
                 byte[] bs = ms.ToArray();
                 byte checkSum = 0;
-                for (int i = 2; i < bs.Length; i++)
+                for (int i = startAccChecksum; i < bs.Length; i++)
                 {
                     checkSum += bs[i];
                 }
@@ -1260,7 +1260,7 @@ namespace ZenreTix
             UInt16 lenData = br.ReadUInt16();
             // A data length of exactly 8 means a UInt32 value; any other length is read as a
             // zero-terminated 1251 string. If the string has no zero, null is returned.
-            bool isStrData = lenData != 8;
+            bool isStrData = lenData != sizeSetParamUint;
 
             br.ReadByte();
             br.ReadUInt32();
@@ -1297,7 +1297,7 @@ namespace ZenreTix
         {
             byte[] bsPLU;
             {
-                MemoryStream ms = new MemoryStream(16);
+                MemoryStream ms = new MemoryStream(sizeByteCommandAdd);
                 BinaryWriter bw = new BinaryWriter(ms);
                 bw.Write((byte)'R');
                 bw.Write((byte)'N');
@@ -1317,7 +1317,7 @@ namespace ZenreTix
 
                 byte[] bs = ms.ToArray();
                 byte checkSum = 0;
-                for (int i = 2; i < bs.Length; i++)
+                for (int i = startAccChecksum; i < bs.Length; i++)
                 {
                     checkSum += bs[i];
                 }
@@ -1450,7 +1450,7 @@ namespace ZenreTix
 
                 byte[] bs = ms.ToArray();
                 byte checkSum = 0;
-                for (int i = 2; i < bs.Length; i++)
+                for (int i = startAccChecksum; i < bs.Length; i++)
                 {
                     checkSum += bs[i];
                 }
@@ -1504,7 +1504,7 @@ namespace ZenreTix
 
                 byte[] bs = ms.ToArray();
                 byte checkSum = 0;
-                for (int i = 2; i < bs.Length; i++)
+                for (int i = startAccChecksum; i < bs.Length; i++)
                 {
                     checkSum += bs[i];
                 }
@@ -1568,7 +1568,7 @@ namespace ZenreTix
 
                 byte[] bs = ms.ToArray();
                 byte checkSum = 0;
-                for (int i = 2; i < bs.Length; i++)
+                for (int i = startAccChecksum; i < bs.Length; i++)
                 {
                     checkSum += bs[i];
                 }
@@ -1621,7 +1621,7 @@ namespace ZenreTix
 
                 byte[] bs = ms.ToArray();
                 byte checkSum = 0;
-                for (int i = 2; i < bs.Length; i++)
+                for (int i = startAccChecksum; i < bs.Length; i++)
                 {
                     checkSum += bs[i];
                 }
@@ -1764,7 +1764,7 @@ namespace ZenreTix
 
                 byte[] bs = ms.ToArray();
                 byte checkSum = 0;
-                for (int i = 2; i < bs.Length; i++)
+                for (int i = startAccChecksum; i < bs.Length; i++)
                 {
                     checkSum += bs[i];
                 }

@@ -41,7 +41,7 @@ namespace ZenreTix
                     count++;
                     if (count <= retry/2)
                     {
-                        Thread.Sleep(300);
+                        Thread.Sleep((int)retrySleep);
                         continue;
                     }
                     throw e;
@@ -70,7 +70,7 @@ namespace ZenreTix
                     count++;
                     if (count <= retry/2)
                     {
-                        Thread.Sleep(300);
+                        Thread.Sleep((int)retrySleep);
                         continue;
                     }
                     throw e;
@@ -113,7 +113,7 @@ namespace ZenreTix
                         count++;
                         if (count <=  retry)
                         {
-                            Thread.Sleep(300);
+                            Thread.Sleep((int)retrySleep);
                             continue;
                         }
                         throw e;
