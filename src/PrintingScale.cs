@@ -408,18 +408,18 @@ namespace ZenreTix
 
         private void SendRecord(XmlNode recordXml) {
 
-                string _pluName = recordXml.ReadNodeAttirbuteStrValue("Name", "");
-                string _pluTextMessage = recordXml.ReadNodeAttirbuteStrValue("Description", "");
+                string _pluName = recordXml.ReadNodeAttributeStrValue("Name", "");
+                string _pluTextMessage = recordXml.ReadNodeAttributeStrValue("Description", "");
                 // PLU defaults to 1 and IsWeightGoods defaults to true when the attribute is
                 // absent.
-                long _pluNumber = recordXml.ReadNodeAttirbuteLongValue("PLU", 1);
-                long _pluItemCode = recordXml.ReadNodeAttirbuteLongValue("Code", 0);
-                long _pluDateLife = recordXml.ReadNodeAttirbuteLongValue("ShelfLife", 0);
-                bool _pluIsWeight = recordXml.ReadNodeAttirbuteBoolValue("IsWeightGoods", true);
+                long _pluNumber = recordXml.ReadNodeAttributeLongValue("PLU", 1);
+                long _pluItemCode = recordXml.ReadNodeAttributeLongValue("Code", 0);
+                long _pluDateLife = recordXml.ReadNodeAttributeLongValue("ShelfLife", 0);
+                bool _pluIsWeight = recordXml.ReadNodeAttributeBoolValue("IsWeightGoods", true);
                 // Starts at -1 so that an unparsable price is reported as -1 in error 503.
                 decimal _pluPrice = -1;
                 try {
-                    _pluPrice = recordXml.ReadNodeAttirbuteDecimalValue("Price", 0);
+                    _pluPrice = recordXml.ReadNodeAttributeDecimalValue("Price", 0);
                 }
                 catch {
                     throw new BadPriceException(_pluPrice, _pluNumber);
@@ -565,34 +565,34 @@ namespace ZenreTix
 
             _scale.InitData();
 
-            _scale.pluName1 = recordXml.ReadNodeAttirbuteStrValue("pluName1");
-            _scale.pluName2 = recordXml.ReadNodeAttirbuteStrValue("pluName2");
-            _scale.pluStrLogo = recordXml.ReadNodeAttirbuteStrValue("pluStrLogo");
-            _scale.pluTextMessage = recordXml.ReadNodeAttirbuteStrValue("pluTextMessage");
+            _scale.pluName1 = recordXml.ReadNodeAttributeStrValue("pluName1");
+            _scale.pluName2 = recordXml.ReadNodeAttributeStrValue("pluName2");
+            _scale.pluStrLogo = recordXml.ReadNodeAttributeStrValue("pluStrLogo");
+            _scale.pluTextMessage = recordXml.ReadNodeAttributeStrValue("pluTextMessage");
 
-            _scale.pluDept = recordXml.ReadNodeAttirbuteUintValue("pluDept", 1);
-            _scale.pluNumber= recordXml.ReadNodeAttirbuteUintValue("pluNumber", 1);
-            _scale.pluType = recordXml.ReadNodeAttirbuteUintValue("pluType", 1);
-            _scale.pluGroupCode = recordXml.ReadNodeAttirbuteUintValue("pluGroupCode");
-            _scale.pluItemCode = recordXml.ReadNodeAttirbuteUintValue("pluItemCode");
-            _scale.pluFixedPrice = recordXml.ReadNodeAttirbuteUintValue("pluFixedPrice");
-            _scale.pluPrice = recordXml.ReadNodeAttirbuteUintValue("pluPrice");
-            _scale.pluWeightTare = recordXml.ReadNodeAttirbuteUintValue("pluWeightTare");
-            _scale.pluDatePack = recordXml.ReadNodeAttirbuteUintValue("pluDatePack");
-            _scale.pluTimePack = recordXml.ReadNodeAttirbuteUintValue("pluTimePack");
-            _scale.pluDateLife = recordXml.ReadNodeAttirbuteUintValue("pluDateLife");
-            _scale.pluTimeLife = recordXml.ReadNodeAttirbuteUintValue("pluTimeLife");
-            _scale.pluNumberMsg = recordXml.ReadNodeAttirbuteUintValue("pluNumberMsg");
-            _scale.pluNumberLabel = recordXml.ReadNodeAttirbuteUintValue("pluNumberLabel");
-            _scale.pluNumberBarcode = recordXml.ReadNodeAttirbuteUintValue("pluNumberBarcode");
-            _scale.pluDateCreate = recordXml.ReadNodeAttirbuteUintValue("pluDateCreate");
-            _scale.pluTextNumber = recordXml.ReadNodeAttirbuteUintValue("pluTextNumber");
-            _scale.pluSYmbol = recordXml.ReadNodeAttirbuteUintValue("pluSYmbol");
-            _scale.pluExtPCS = recordXml.ReadNodeAttirbuteUintValue("pluExtPCS");
-            _scale.pluExtOrigin = recordXml.ReadNodeAttirbuteUintValue("pluExtOrigin");
-            _scale.pluExtBar2 = recordXml.ReadNodeAttirbuteUintValue("pluExtBar2");
-            _scale.pluExtFixedWeight = recordXml.ReadNodeAttirbuteUintValue("pluExtFixedWeight");
-            _scale.pluLP16logoNumber = recordXml.ReadNodeAttirbuteUintValue("pluLP16logoNumber");
+            _scale.pluDept = recordXml.ReadNodeAttributeUintValue("pluDept", 1);
+            _scale.pluNumber= recordXml.ReadNodeAttributeUintValue("pluNumber", 1);
+            _scale.pluType = recordXml.ReadNodeAttributeUintValue("pluType", 1);
+            _scale.pluGroupCode = recordXml.ReadNodeAttributeUintValue("pluGroupCode");
+            _scale.pluItemCode = recordXml.ReadNodeAttributeUintValue("pluItemCode");
+            _scale.pluFixedPrice = recordXml.ReadNodeAttributeUintValue("pluFixedPrice");
+            _scale.pluPrice = recordXml.ReadNodeAttributeUintValue("pluPrice");
+            _scale.pluWeightTare = recordXml.ReadNodeAttributeUintValue("pluWeightTare");
+            _scale.pluDatePack = recordXml.ReadNodeAttributeUintValue("pluDatePack");
+            _scale.pluTimePack = recordXml.ReadNodeAttributeUintValue("pluTimePack");
+            _scale.pluDateLife = recordXml.ReadNodeAttributeUintValue("pluDateLife");
+            _scale.pluTimeLife = recordXml.ReadNodeAttributeUintValue("pluTimeLife");
+            _scale.pluNumberMsg = recordXml.ReadNodeAttributeUintValue("pluNumberMsg");
+            _scale.pluNumberLabel = recordXml.ReadNodeAttributeUintValue("pluNumberLabel");
+            _scale.pluNumberBarcode = recordXml.ReadNodeAttributeUintValue("pluNumberBarcode");
+            _scale.pluDateCreate = recordXml.ReadNodeAttributeUintValue("pluDateCreate");
+            _scale.pluTextNumber = recordXml.ReadNodeAttributeUintValue("pluTextNumber");
+            _scale.pluSYmbol = recordXml.ReadNodeAttributeUintValue("pluSYmbol");
+            _scale.pluExtPCS = recordXml.ReadNodeAttributeUintValue("pluExtPCS");
+            _scale.pluExtOrigin = recordXml.ReadNodeAttributeUintValue("pluExtOrigin");
+            _scale.pluExtBar2 = recordXml.ReadNodeAttributeUintValue("pluExtBar2");
+            _scale.pluExtFixedWeight = recordXml.ReadNodeAttributeUintValue("pluExtFixedWeight");
+            _scale.pluLP16logoNumber = recordXml.ReadNodeAttributeUintValue("pluLP16logoNumber");
             
 
             //Проверка скачки на защиту

@@ -702,9 +702,7 @@ namespace ZenreTix
         /// </summary>
         private void CheckResult(string message)
         {
-            // This local name hides the stream property. That is why the reads below go through
-            // this.stream.
-            string stream = "";
+            string reply = "";
             int state = 0;
             bool success = false;
             string errorString = "";
@@ -727,7 +725,7 @@ namespace ZenreTix
                     throw CreateException("CL5000", "Error " + message + " no read result. " + count + "\n\n");
                 }
 
-                stream += (char)t;
+                reply += (char)t;
 
                 // State 0 skips everything up to the first ':'. A newline before ':' therefore
                 // does not end the reply.
@@ -1084,7 +1082,7 @@ namespace ZenreTix
             int plu = 0;
 
             int divDec = 0;
-            int divErr = 0;
+            int divPrice = 0;
 
             int bytesRead = 0;
             while (bytesRead < dataLen)
@@ -1123,7 +1121,7 @@ namespace ZenreTix
                         divDec = ReadInt(br, ref bytesRead);
                         break;
                     case 'p':
-                        divErr = ReadInt(br, ref bytesRead);
+                        divPrice = ReadInt(br, ref bytesRead);
                         break;
                 }
             }
@@ -1134,7 +1132,7 @@ namespace ZenreTix
             // example, weight 1234 with w=3 gives 1.234. Without these codes both stay 0 and
             // values pass through as integers.
             statusWeight = floatToDouble(weight, (uint)divDec);
-            statusPrice = floatToString(price, (uint)divErr);
+            statusPrice = floatToString(price, (uint)divPrice);
             statusWeightTare = floatToDouble(weightTare, (uint)divDec);
             // Only the value 1 counts as stable, and any other number reads as not stable.
             statusStable = stable == 1 ? true : false;

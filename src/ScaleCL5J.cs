@@ -16,7 +16,7 @@ namespace ZenreTix
         private const int sizeScrollMessage = 100;
         private const int sizeScrollMessageText = 80;
         private const int sizeSaleMessage = 30;
-        private const int sizeBarocde = 31;
+        private const int sizeBarcode = 31;
 
         private const int sizeReadStatusData = 30;
 
@@ -1442,7 +1442,7 @@ namespace ZenreTix
                 bw.Write(barcodeNumber);
                 bw.Write((byte)barcodeType);
 
-                AddStrToWriter(bw, Value, sizeBarocde, true);
+                AddStrToWriter(bw, Value, sizeBarcode, true);
 
                 bw.Write((byte)':');
                 bw.Flush();
@@ -1589,10 +1589,10 @@ namespace ZenreTix
 
         public void SendOrigin(UInt32 originNumber, String Value)
         {
-            // The text is cut using sizeBarocde (31), so at most 31 characters go into the 32-byte
+            // The text is cut using sizeBarcode (31), so at most 31 characters go into the 32-byte
             // field and a terminating zero is always written.
-            if (Value.Length > sizeBarocde)
-                Value = Value.Substring(0, sizeBarocde);
+            if (Value.Length > sizeBarcode)
+                Value = Value.Substring(0, sizeBarcode);
             
 
 

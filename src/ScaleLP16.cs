@@ -430,19 +430,19 @@ namespace ZenreTix
                 var unitPrice = binaryReader.ReadUInt32();
                 var numPLU = binaryReader.ReadUInt32();
 
-                decimal tmp1 = weight;
-                tmp1 = tmp1 / 1000;
+                decimal weightKg = weight;
+                weightKg = weightKg / 1000;
                 // Bit 0x80 of the status byte marks a negative weight and bit 0x40 marks a stable
                 // reading. Weight is in grams: 1250 becomes 1.25, or -1.25 when the sign bit is
                 // set.
                 if ((res & 0x80) != 0)
-                    tmp1 = tmp1 * (-1);
-                statusWeight = (double)tmp1;
-                decimal tmp2 = unitPrice;
+                    weightKg = weightKg * (-1);
+                statusWeight = (double)weightKg;
+                decimal price = unitPrice;
                 // Price is in hundredths: 12345 becomes "123.45". The string uses the current
                 // culture's decimal separator.
-                tmp2 = tmp2 / 100;
-                statusPrice = tmp2.ToString();
+                price = price / 100;
+                statusPrice = price.ToString();
                 // The tare field is read off the stream so the following fields line up, but it is
                 // not reported.
                 statusWeightTare = 0;

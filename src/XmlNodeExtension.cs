@@ -9,7 +9,7 @@ namespace ZenreTix {
         /// A missing attribute yields defaultValue; a present but empty attribute yields the empty
         /// string.
         /// </summary>
-        public static string ReadNodeAttirbuteStrValue(this XmlNode node, string name, string defaultValue = "")
+        public static string ReadNodeAttributeStrValue(this XmlNode node, string name, string defaultValue = "")
         {
             if (node == null) throw new ArgumentNullException("this=node(Extension)");
 
@@ -20,7 +20,7 @@ namespace ZenreTix {
             return value.Value;
         }
 
-        public static long ReadNodeAttirbuteLongValue(this XmlNode node, string name, long defaultValue = 0)
+        public static long ReadNodeAttributeLongValue(this XmlNode node, string name, long defaultValue = 0)
         {
             if (node == null) throw new ArgumentNullException("this=node(Extension)");
 
@@ -37,7 +37,7 @@ namespace ZenreTix {
             }
         }
 
-        public static uint ReadNodeAttirbuteUintValue(this XmlNode node, string name, uint defaultValue = 0)
+        public static uint ReadNodeAttributeUintValue(this XmlNode node, string name, uint defaultValue = 0)
         {
             if (node == null) throw new ArgumentNullException("this=node(Extension)");
 
@@ -56,7 +56,7 @@ namespace ZenreTix {
             }
         }
 
-        public static double ReadNodeAttirbuteDoubleValue(this XmlNode node, string name, double defaultValue = 0)
+        public static double ReadNodeAttributeDoubleValue(this XmlNode node, string name, double defaultValue = 0)
         {
             if (node == null) throw new ArgumentNullException("this=node(Extension)");
 
@@ -77,7 +77,7 @@ namespace ZenreTix {
             }
         }
 
-        public static decimal ReadNodeAttirbuteDecimalValue(this XmlNode node, string name, decimal defaultValue = 0)
+        public static decimal ReadNodeAttributeDecimalValue(this XmlNode node, string name, decimal defaultValue = 0)
         {
             if (node == null) throw new ArgumentNullException("this=node(Extension)");
 
@@ -98,7 +98,7 @@ namespace ZenreTix {
             }
         }
 
-        public static bool ReadNodeAttirbuteBoolValue(this XmlNode node, string name, bool defaultValue = false)
+        public static bool ReadNodeAttributeBoolValue(this XmlNode node, string name, bool defaultValue = false)
         {
             if (node == null) throw new ArgumentNullException("this=node(Extension)");
 
